@@ -87,7 +87,7 @@ namespace DigitalWM
             {
                 using (var client = new HttpClient())
                 {
-                    string jsonResponse = await client.GetStringAsync("https://pay.api.payservice.example/api/plans");
+                    string jsonResponse = await client.GetStringAsync($"{Properties.Settings.Default.PayServiceUrl}/api/plans");
                     if (!string.IsNullOrEmpty(jsonResponse))
                     {
                         plans = JsonConvert.DeserializeObject<List<Plan>>(jsonResponse);
@@ -142,7 +142,7 @@ namespace DigitalWM
                 using (var client = new HttpClient())
                 {
                     var content = new StringContent(jsonRequest, Encoding.UTF8, "application/json");
-                    HttpResponseMessage response = await client.PostAsync("https://pay.api.payservice.example/api/orders", content);
+                    HttpResponseMessage response = await client.PostAsync($"{Properties.Settings.Default.PayServiceUrl}/api/orders", content);
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -209,7 +209,7 @@ namespace DigitalWM
             {
                 using (var client = new HttpClient())
                 {
-                    HttpResponseMessage response = await client.GetAsync($"https://pay.api.payservice.example/api/orders/{currentOrder.OrderId}");
+                    HttpResponseMessage response = await client.GetAsync($"{Properties.Settings.Default.PayServiceUrl}/api/orders/{currentOrder.OrderId}");
                     if (!response.IsSuccessStatusCode)
                     {
                         LogPollingError($"查询支付状态失败: HTTP {(int)response.StatusCode} {response.ReasonPhrase}");

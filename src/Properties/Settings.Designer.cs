@@ -12,5 +12,14 @@ namespace DigitalWM.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://pay.api.payservice.example")]
+        public string PayServiceUrl {
+            get {
+                return ((string)(this["PayServiceUrl"]));
+            }
+        }
     }
 }
