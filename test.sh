@@ -13,6 +13,7 @@ if [ -n "$need" ]; then
 fi
 
 dotnet build tests/DigitalWM.Tests.csproj -nologo -v q
+dotnet build example/DigitalWM.Example.csproj -nologo -v q
 gcc -shared -fPIC -O2 -o tests/bin/Debug/net48/libkernel32.so stubs/kernel32/kernel32.c
 
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
