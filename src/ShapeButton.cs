@@ -148,9 +148,9 @@ namespace DigitalWM
                         {
                             this.Size = shapeImage.Size;
                         }
-                        BuildRegionPathd();
-                        Invalidate();
                     }
+                    BuildRegionPathd();
+                    Invalidate();
                 }
             }
         }
@@ -291,8 +291,10 @@ namespace DigitalWM
         {
             // The top-left pixel is taken as the background colour, so that corner must belong to
             // the background.
-            Bitmap tBitmap = new Bitmap(image);
-            return tBitmap.GetPixel(0, 0);
+            using (Bitmap tBitmap = new Bitmap(image))
+            {
+                return tBitmap.GetPixel(0, 0);
+            }
         }
         private GraphicsPath GetAutoRgn(Image img, Color transColor)
         {
@@ -331,6 +333,7 @@ namespace DigitalWM
                     }
                 }
             }
+            bmpImage.Dispose();
             return path;
         }
         //获取区域图片的区域
@@ -360,6 +363,7 @@ namespace DigitalWM
 
         private void BuildRegionPathd()
         {
+            Region oldRegion = this.Region;
             GraphicsPath gp = new GraphicsPath();
 
             switch (effect)
@@ -369,8 +373,10 @@ namespace DigitalWM
                     // rebuild it.
                     gp.AddEllipse(this.ClientRectangle);
                     this.Region = new Region(gp);
+                    gp.Dispose();
                     break;
                 case ShapeEffect.Custom:
+                    gp.Dispose();
                     gp = GetRgnPath();
                     if (gp != null)
                     {
@@ -385,7 +391,12 @@ namespace DigitalWM
                 default:
                     // Rectangle uses no Region, so the whole bounds are clickable.
                     this.Region = null;
+                    gp.Dispose();
                     break;
+            }
+            if (oldRegion != null)
+            {
+                oldRegion.Dispose();
             }
 
             // Clearing the flag here makes later Effect and ShapeImage changes rebuild at once.

@@ -49,8 +49,27 @@ namespace DigitalWM.Tests
             Assert.True(button.Region.IsVisible(20, 20));
             Assert.False(button.Region.IsVisible(1, 1));
 
+            Region circle = button.Region;
             button.Effect = ShapeEffect.Rectangle;
             Assert.Null(button.Region);
+            using (var g = Graphics.FromImage(new Bitmap(1, 1)))
+            {
+                Assert.Throws<ArgumentException>(() => circle.GetBounds(g));
+            }
+        }
+
+        [Fact]
+        public void ClearingShapeImageFallsBackToImageOrNoRegion()
+        {
+            var button = new ShapeButton { Image = Square(Color.Black), ShapeImage = new Bitmap(20, 20) };
+            Assert.False(button.Region.IsVisible(10, 10));
+            button.ShapeImage = null;
+            Assert.True(button.Region.IsVisible(10, 10));
+            Assert.False(button.Region.IsVisible(1, 1));
+
+            var plain = new ShapeButton { ShapeImage = Square(Color.Black) };
+            plain.ShapeImage = null;
+            Assert.Null(plain.Region);
         }
 
         [Fact]
