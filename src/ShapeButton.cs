@@ -17,12 +17,12 @@ namespace DigitalWM
         bool isBuildRgn = false;
         Container components;
         bool isToggle = false;
-        bool autoSize = true;
+        bool autoSizeByImage = true;
         ShapeEffect effect = ShapeEffect.Custom;
         Image image;
         Image shapeImage;
-        Image mImage;
-        Image mDownImage;
+        Image mouseEnterImage;
+        Image mouseDownImage;
         public event PushActionEventHandler PushAction;
         public event EventHandler Click;
 
@@ -76,8 +76,8 @@ namespace DigitalWM
         [DefaultValue(true)]
         public bool AutoSizeByImage
         {
-            get { return autoSize; }
-            set { autoSize = value; }
+            get { return autoSizeByImage; }
+            set { autoSizeByImage = value; }
         }
         [Description("获取或设置是否为乒乓键。")]
         [DefaultValue(false)]
@@ -97,7 +97,7 @@ namespace DigitalWM
                 // Inside BeginInit/EndInit the region is left to EndInit.
                 if (!isInit)
                 {
-                    BuildRegionPathd();
+                    BuildRegion();
                 }
                 Invalidate();
             }
@@ -120,13 +120,13 @@ namespace DigitalWM
                 {
                     image = value;
                     base.Image = image;
-                    if (autoSize)
+                    if (autoSizeByImage)
                     {
                         // Size is set before the region is built, because the region is traced
                         // from the picture scaled to ClientSize.
                         this.Size = image.Size;
                     }
-                    BuildRegionPathd();
+                    BuildRegion();
                     Invalidate();
                 }
             }
@@ -144,12 +144,12 @@ namespace DigitalWM
                 {
                     if (shapeImage != null)
                     {
-                        if (autoSize)
+                        if (autoSizeByImage)
                         {
                             this.Size = shapeImage.Size;
                         }
                     }
-                    BuildRegionPathd();
+                    BuildRegion();
                     Invalidate();
                 }
             }
@@ -158,16 +158,16 @@ namespace DigitalWM
         [DefaultValue(null)]
         public Image MouseEnterImage
         {
-            set { mImage = value; }
-            get { return mImage; }
+            set { mouseEnterImage = value; }
+            get { return mouseEnterImage; }
         }
 
         [Description("鼠标按下时显示的图片。")]
         [DefaultValue(null)]
         public Image MouseDownImage
         {
-            set { mDownImage = value; }
-            get { return mDownImage; }
+            set { mouseDownImage = value; }
+            get { return mouseDownImage; }
         }
 
         #endregion
@@ -178,9 +178,9 @@ namespace DigitalWM
         {
             base.OnMouseEnter(e);
 
-            if (mImage != null)
+            if (mouseEnterImage != null)
             {
-                base.Image = mImage;
+                base.Image = mouseEnterImage;
             }
             Invalidate();
         }
@@ -194,9 +194,9 @@ namespace DigitalWM
             {
                 if (bPushed)
                 {
-                    if (mDownImage != null)
+                    if (mouseDownImage != null)
                     {
-                        base.Image = mDownImage;
+                        base.Image = mouseDownImage;
                     }
 
                 }
@@ -221,9 +221,9 @@ namespace DigitalWM
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            if (mDownImage != null)
+            if (mouseDownImage != null)
             {
-                base.Image = mDownImage;
+                base.Image = mouseDownImage;
             }
             Invalidate();
         }
@@ -256,9 +256,9 @@ namespace DigitalWM
                 bPushed = !bPushed;
                 if (bPushed == false)
                 {
-                    if (mImage != null)
+                    if (mouseEnterImage != null)
                     {
-                        base.Image = mImage;
+                        base.Image = mouseEnterImage;
                     }
                     else if (image != null)
                     {
@@ -270,9 +270,9 @@ namespace DigitalWM
             }
             else
             {
-                if (mImage != null)
+                if (mouseEnterImage != null)
                 {
-                    base.Image = mImage;
+                    base.Image = mouseEnterImage;
                 }
                 else if (image != null)
                 {
@@ -361,7 +361,7 @@ namespace DigitalWM
             return GetAutoRgn(image, transparentColor);
         }
 
-        private void BuildRegionPathd()
+        private void BuildRegion()
         {
             Region oldRegion = this.Region;
             GraphicsPath gp = new GraphicsPath();
@@ -425,7 +425,7 @@ namespace DigitalWM
 
         public void EndInit()
         {
-            BuildRegionPathd();
+            BuildRegion();
         }
         #endregion
     }
