@@ -24,7 +24,7 @@ namespace DigitalWM
         Image mouseEnterImage;
         Image mouseDownImage;
         public event PushActionEventHandler PushAction;
-        public event EventHandler Click;
+        public new event EventHandler Click;
 
         public ShapeButton()
         {
@@ -235,7 +235,7 @@ namespace DigitalWM
             }
         }
 
-        protected virtual void OnClick(EventArgs arg)
+        protected new virtual void OnClick(EventArgs arg)
         {
             if (Click != null)
             {
@@ -300,10 +300,9 @@ namespace DigitalWM
         {
             int firstPixel;	//行起始点，即最左边的不透明点
             int lastPixel;	//行结束点，即最右边的不透明点
-            Bitmap bmpImage = null;
             // The picture is scaled to the control first; a 32x32 picture on a 64x64 button makes
             // each source pixel cover 2x2.
-            bmpImage = new Bitmap(img, this.ClientSize);
+            Bitmap bmpImage = new Bitmap(img, this.ClientSize);
             GraphicsPath path = new GraphicsPath();
             for (int j = 0; j < bmpImage.Height; j++)
             {
@@ -339,7 +338,7 @@ namespace DigitalWM
         //获取区域图片的区域
         private GraphicsPath GetRgnPath()
         {
-            Image image = null;
+            Image image;
             // ShapeImage takes precedence over Image; with neither set the Region is removed.
             if (shapeImage == null)
             {
@@ -383,7 +382,7 @@ namespace DigitalWM
                         this.Region = new Region(gp);
                         gp.Dispose();
                     }
-                    else if (gp == null)
+                    else
                     {
                         this.Region = null;
                     }
