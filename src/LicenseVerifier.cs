@@ -27,7 +27,7 @@ public class LicenseVerifier
         using (var stringReader = new StringReader(publicKeyPem))
         {
             var pemReader = new PemReader(stringReader);
-            var rsaParams = (RsaKeyParameters)pemReader.ReadObject(); // 直接进行显式类型转换
+            var rsaParams = (RsaKeyParameters)pemReader.ReadObject();
 
             var rsaKeyInfo = new RSAParameters
             {

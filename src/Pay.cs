@@ -70,7 +70,7 @@ namespace DigitalWM
         {
             InitializeComponent();
             userId = Guid.NewGuid().ToString();
-            this.Load += Pay_Load;  // 添加 Load 事件处理程序
+            this.Load += Pay_Load;
             timer = new System.Windows.Forms.Timer();
             timer.Interval = 5000; // 每 5 秒检查一次支付状态
             timer.Tick += Timer_Tick;
